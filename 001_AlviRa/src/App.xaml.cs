@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AlviRa
+{
+    public partial class App : Application
+    {
+    }
+}
