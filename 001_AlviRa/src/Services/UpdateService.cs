@@ -30,7 +30,8 @@ namespace AlviRa.Services
         {
             try
             {
-                var response = await _httpClient.GetAsync(VersionUrl);
+                // 设置了环境变量 ALVIRA_VERSION_URL 时从该地址检查更新
+                var response = await _httpClient.GetAsync(Environment.GetEnvironmentVariable("ALVIRA_VERSION_URL") ?? VersionUrl);
                 if (!response.IsSuccessStatusCode)
                     return null;
 

@@ -1,0 +1,72 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Runtime.Versioning;
+using System.Threading;
+using Xunit;
+
+namespace AlviRa.Tests
+{
+    // 像客户端一样以独立进程运行构建出的 updater.exe
+    public class UpdaterTests
+    {
+        private static Process Start(params string[] args)
+        {
+            var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "updater.exe"), args)
+            {
+                RedirectStandardOutput = true
+            };
+            return Process.Start(psi)!;
+        }
+
+        private static (int ExitCode, string Output) Run(params string[] args)
+        {
+            using var process = Start(args);
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return (process.ExitCode, output);
+        }
+
+        [Fact]
+        [UnsupportedOSPlatform("windows")]
+        public void AppliesZipOverTargetAndStartsClient()
+        {
+            var root = Directory.CreateTempSubdirectory().FullName;
+            var source = Directory.CreateDirectory(Path.Combine(root, "source")).FullName;
+            var target = Directory.CreateDirectory(Path.Combine(root, "target")).FullName;
+            File.WriteAllText(Path.Combine(source, "app.txt"), "新版本");
+            File.WriteAllText(Path.Combine(target, "app.txt"), "旧版本");
+            var zipPath = Path.Combine(root, "update.zip");
+            ZipFile.CreateFromDirectory(source, zipPath);
+            var client = Path.Combine(target, "client.sh");
+            File.WriteAllText(client, "#!/bin/sh\necho started > started.txt\n");
+            File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            using (var process = Start(zipPath, target, "client.sh"))
+            {
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+            }
+
+            var mark = Path.Combine(target, "started.txt");
+            for (int i = 0; i < 100 && !File.Exists(mark); i++)
+                Thread.Sleep(200);
+            Assert.True(File.Exists(mark));
+            Assert.Equal("新版本", File.ReadAllText(Path.Combine(target, "app.txt")));
+        }
+
+        [Fact]
+        public void FailsWithUsageOrErrorText()
+        {
+            var usage = Run("a.zip", "target");
+            Assert.Equal(1, usage.ExitCode);
+            Assert.Contains("用法", usage.Output);
+
+            var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            var failed = Run("--from-temp", missing + ".zip", missing, "absent_client");
+            Assert.Equal(1, failed.ExitCode);
+            Assert.Contains("更新失败", failed.Output);
+        }
+    }
+}
