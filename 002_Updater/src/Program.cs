@@ -50,7 +50,7 @@ namespace Updater
                     ProcessStartInfo psi = new ProcessStartInfo
                     {
                         FileName = Path.Combine(tempDir, "updater.exe"),
-                        ArgumentList = { "--from-temp", zipPath, targetDir, exeName },
+                        ArgumentList = { "--from-temp", Path.GetFullPath(zipPath), Path.GetFullPath(targetDir), exeName },
                         WorkingDirectory = tempDir,
                         UseShellExecute = true
                     };
@@ -61,10 +61,8 @@ namespace Updater
                 // 第二步：从临时目录运行，此时主程序已经退出
                 Console.WriteLine("等待主程序退出...");
                 // 额外等待文件释放
-                for (int i = 0; i < 10; i++)
+                while (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exeName)).Length > 0)
                 {
-                    if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exeName)).Length == 0)
-                        break;
                     Thread.Sleep(500);
                 }
 

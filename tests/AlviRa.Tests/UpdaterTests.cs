@@ -39,11 +39,15 @@ namespace AlviRa.Tests
             File.WriteAllText(Path.Combine(target, "app.txt"), "旧版本");
             var zipPath = Path.Combine(root, "update.zip");
             ZipFile.CreateFromDirectory(source, zipPath);
-            var client = Path.Combine(target, "client.sh");
-            File.WriteAllText(client, "#!/bin/sh\necho started > started.txt\n");
+            var client = Path.Combine(target, "alvira_client");
+            // 旧客户端 6 秒后才退出，退出前还在写 app.txt；新客户端写 started.txt
+            File.WriteAllText(client, "#!/bin/sh\n[ \"$1\" = old ] && sleep 6 && echo 旧版本 > app.txt && exit\necho started > started.txt\n");
             File.SetUnixFileMode(client, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            using var oldClient = Process.Start(new ProcessStartInfo(client, "old") { WorkingDirectory = target })!;
 
-            using (var process = Start(zipPath, target, "client.sh"))
+            // 像用户在 root 下手动运行一样使用相对路径
+            Environment.CurrentDirectory = root;
+            using (var process = Start("update.zip", "target", "alvira_client"))
             {
                 process.WaitForExit();
                 Assert.Equal(0, process.ExitCode);
@@ -53,6 +57,7 @@ namespace AlviRa.Tests
             for (int i = 0; i < 100 && !File.Exists(mark); i++)
                 Thread.Sleep(200);
             Assert.True(File.Exists(mark));
+            oldClient.WaitForExit();
             Assert.Equal("新版本", File.ReadAllText(Path.Combine(target, "app.txt")));
         }
 
