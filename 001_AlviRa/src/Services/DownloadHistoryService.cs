@@ -31,7 +31,7 @@ namespace AlviRa.Services
             _historyFile = Path.Combine(appDataPath, "download_history.json");
         }
 
-        public List<DownloadRecord> GetRecords()
+        public List<DownloadRecord> GetRecords(bool throwOnError = false)
         {
             if (!File.Exists(_historyFile))
                 return new List<DownloadRecord>();
@@ -40,12 +40,13 @@ namespace AlviRa.Services
                 var json = File.ReadAllText(_historyFile);
                 return JsonSerializer.Deserialize<List<DownloadRecord>>(json) ?? new List<DownloadRecord>();
             }
-            catch { return new List<DownloadRecord>(); }
+            catch when (!throwOnError) { return new List<DownloadRecord>(); }
         }
 
         public void AddRecord(DownloadRecord record)
         {
-            var records = GetRecords();
+            // 记录文件读取失败时抛出异常，不覆盖原有记录
+            var records = GetRecords(true);
             records.Insert(0, record);
             // 最多保留 100 条
             if (records.Count > 100)

@@ -31,7 +31,7 @@ namespace AlviRa.Services
             _historyFile = Path.Combine(appDataPath, "login_history.json");
         }
 
-        public List<LoginRecord> GetRecords()
+        public List<LoginRecord> GetRecords(bool throwOnError = false)
         {
             if (!File.Exists(_historyFile))
                 return new List<LoginRecord>();
@@ -40,7 +40,7 @@ namespace AlviRa.Services
                 var json = File.ReadAllText(_historyFile);
                 return JsonSerializer.Deserialize<List<LoginRecord>>(json) ?? new List<LoginRecord>();
             }
-            catch { return new List<LoginRecord>(); }
+            catch when (!throwOnError) { return new List<LoginRecord>(); }
         }
 
         public LoginRecord? FindByUsername(string username)
@@ -61,7 +61,8 @@ namespace AlviRa.Services
 
         public void SaveRecord(string username, string password)
         {
-            var records = GetRecords();
+            // 记录文件读取失败时抛出异常，不覆盖原有记录
+            var records = GetRecords(true);
             var existing = records.Find(r => r.Username == username);
 
             var passwordBytes = Encoding.UTF8.GetBytes(password);
@@ -95,7 +96,7 @@ namespace AlviRa.Services
 
         public void DeleteRecord(string username)
         {
-            var records = GetRecords();
+            var records = GetRecords(true);
             records.RemoveAll(r => r.Username == username);
             var json = JsonSerializer.Serialize(records, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(_historyFile, json);

@@ -53,7 +53,7 @@ namespace AlviRa.Services
                     Directory.Delete(tempDir, true);
                 Directory.CreateDirectory(tempDir);
 
-                var response = await _httpClient.GetAsync(updateInfo.PackageUrl, HttpCompletionOption.ResponseHeadersRead);
+                using var response = await _httpClient.GetAsync(updateInfo.PackageUrl, HttpCompletionOption.ResponseHeadersRead);
                 if (!response.IsSuccessStatusCode)
                     return null;
 
