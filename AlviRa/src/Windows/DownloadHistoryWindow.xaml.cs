@@ -19,13 +19,12 @@ namespace AlviRa.Windows
 
         private void LoadHistory()
         {
-            var records = _service.GetRecords();
-            HistoryGrid.ItemsSource = records;
+            HistoryGrid.ItemsSource = _service.GetRecords();
         }
 
         private void BtnClear_Click(object sender, RoutedEventArgs e)
         {
-            if (MessageBox.Show($"确定要清空所有下载记录吗？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
+            if (MessageBox.Show("确定要清空所有下载记录吗？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
                 _service.ClearRecords();
                 LoadHistory();
