@@ -40,8 +40,7 @@ namespace Updater
                     Directory.CreateDirectory(tempDir);
 
                     // 复制 updater 自身文件到临时目录
-                    string[] updaterFiles = Directory.GetFiles(AppContext.BaseDirectory, "updater.*");
-                    foreach (var f in updaterFiles)
+                    foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "updater.*"))
                     {
                         File.Copy(f, Path.Combine(tempDir, Path.GetFileName(f)), true);
                     }
